@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace Cyteza.Ets4.Setup
+{
+    public partial class DifferentVersionDetectedControl
+    {
+        /// <summary>
+        /// The content of this screen comes entirely from its XAML.
+        /// </summary>
+        public DifferentVersionDetectedControl()
+        {
+            InitializeComponent();
+        }
+    }
+}
