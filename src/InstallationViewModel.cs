@@ -850,7 +850,7 @@ namespace Cyteza.Ets4.Setup
                 // together with a 64-bit OS tells them apart.
                 if (osVersionInfo.wProductType == VER_NT_WORKSTATION && Environment.Is64BitOperatingSystem)
                 {
-                    if (!VerifyServicePack(osVersionInfo, 2, "Windows XP x86")) return false;
+                    if (!VerifyServicePack(osVersionInfo, 2, "Windows XP x64")) return false;
                     return true;
                 }
                 else if (GetSystemMetrics(SM_SERVERR2) != 0) // Windows Server 2003 R2
@@ -907,7 +907,7 @@ namespace Cyteza.Ets4.Setup
         {
             if (osVersionInfo.wServicePackMajor < minSp)
             {
-                this.ErrorText = string.Format(Resources.LaunchConditionsFail_SP, minSp, osName);
+                this.ErrorText = string.Format(Resources.LaunchConditionsFail_SP, osName + " Service Pack " + minSp);
                 return false;
             }
 
