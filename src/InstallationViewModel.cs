@@ -655,7 +655,9 @@ namespace Cyteza.Ets4.Setup
                     OnPropertyChanged("RepairButtonVisibility");
                     OnPropertyChanged("UninstallButtonVisibility");
 
-                    CommandManager.InvalidateRequerySuggested();
+                    // The engine sets State on its own thread, whose dispatcher never runs, so
+                    // the requery is posted to the window's dispatcher.
+                    Ets4Setup.View.Dispatcher.BeginInvoke((Action)CommandManager.InvalidateRequerySuggested);
                 }
             }
         }
@@ -1210,6 +1212,10 @@ namespace Cyteza.Ets4.Setup
                 return;
             }
 
+            // A package that is not in the list can't be cancelled, so cancelling is deferred to
+            // CancelPending unless the package below says it allows it.
+            this._canCancelDuringApply = false;
+
             var package = this._packages.FirstOrDefault(p => p.PackageId == e.PackageId);
             if (null != package)
             {
@@ -1217,10 +1223,6 @@ namespace Cyteza.Ets4.Setup
                 package.Executing = true;
                 this._canCancelDuringApply = package.CanCancel;
             }
-
-            // This runs after the package branch on every path, so cancelling is always deferred
-            // to CancelPending from the first package on, whatever CanCancel said.
-            this._canCancelDuringApply = false;
         }
 
         void ExecutePackageComplete(object sender, ExecutePackageCompleteEventArgs e)

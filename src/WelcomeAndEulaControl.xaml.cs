@@ -76,10 +76,11 @@ namespace Cyteza.Ets4.Setup
         {
             // Save the EULA RichTextBox contents into a memory stream
             var textRange = new TextRange(EulaText.Document.ContentStart, EulaText.Document.ContentEnd);
-            // The stream is read from its current position, so it must be rewound to 0 before the
+            // The stream is read from its current position, so it is rewound to 0 before the
             // Load below reads it.
             var memoryStream = new MemoryStream();
             textRange.Save(memoryStream, DataFormats.Xaml);
+            memoryStream.Position = 0;
 
             // Load the EULA RichTextBox contents into a FlowDocument because RichTextBox itself doesn't support
             // printing
