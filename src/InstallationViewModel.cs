@@ -399,21 +399,21 @@ namespace Cyteza.Ets4.Setup
                 {
                     try
                     {
-                        var shtock = new SHSTOCKICONINFO();
+                        var stockIconInfo = new SHSTOCKICONINFO();
                         // The size has to be filled in before the call, or SHGetStockIconInfo
                         // rejects the struct.
-                        shtock.cbSize = (uint)Marshal.SizeOf(typeof(SHSTOCKICONINFO));
+                        stockIconInfo.cbSize = (uint)Marshal.SizeOf(typeof(SHSTOCKICONINFO));
 
                         Marshal.ThrowExceptionForHR(SHGetStockIconInfo(
                             SHSTOCKICONID.SIID_SHIELD,
                             SHGSI.SHGSI_ICON | SHGSI.SHGSI_SMALLICON,
-                            ref shtock));
+                            ref stockIconInfo));
 
-                        result = Imaging.CreateBitmapSourceFromHIcon(shtock.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+                        result = Imaging.CreateBitmapSourceFromHIcon(stockIconInfo.hIcon, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 
                         // The bitmap is a copy made from the icon, so the icon handle can be freed
                         // right after it is created.
-                        DestroyIcon(shtock.hIcon);
+                        DestroyIcon(stockIconInfo.hIcon);
                     }
                     catch (Exception) // ignore failures
                     {
@@ -534,7 +534,7 @@ namespace Cyteza.Ets4.Setup
             else
             {
                 // ReSharper disable AccessToModifiedClosure
-                return (bool)Ets4Setup.View.Dispatcher.Invoke(new Func<bool>(this.PromptCancel));
+                return Ets4Setup.View.Dispatcher.Invoke(new Func<bool>(this.PromptCancel));
                 // ReSharper restore AccessToModifiedClosure
             }
         }
@@ -898,7 +898,7 @@ namespace Cyteza.Ets4.Setup
             }
 
             // Unknown operating system.
-            this.ErrorText = String.Format(Resources.LaunchConditionsFail_UnsupportedOS);
+            this.ErrorText = Resources.LaunchConditionsFail_UnsupportedOS;
             return false;
         }
 
@@ -1293,7 +1293,7 @@ namespace Cyteza.Ets4.Setup
                             // is; otherwise the low 16 bits go into the Win32 facility, e.g. error
                             // code 1603 (0x643) becomes 0x80070643, so GetExceptionForHR yields a
                             // readable message.
-                            int hr = (0 != (e.ErrorCode & 0x80000000)) ? (int)e.ErrorCode : unchecked((int)0x80070000 | (int)((uint)e.ErrorCode & 0xFFFF)); // Windows Installer errors use the standard 0x8007######
+                            int hr = (0 != (e.ErrorCode & 0x80000000)) ? e.ErrorCode : unchecked((int)0x80070000 | (e.ErrorCode & 0xFFFF)); // Windows Installer errors use the standard 0x8007######
                             this.Message = Marshal.GetExceptionForHR(hr).Message;
                         }
 
