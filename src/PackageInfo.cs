@@ -135,7 +135,7 @@ namespace Cyteza.Ets4.Setup
             // or maybe a 'nice' one have a look
             if (!result)
             {
-                result = (Ets4Setup.Model.Command.CommandLine.Contains("/installoption:" + name));
+                result = (command.CommandLine.Contains("/installoption:" + name));
             }
 
             return result;

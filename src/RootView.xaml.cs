@@ -44,7 +44,7 @@ namespace Cyteza.Ets4.Setup
 
             Show();
 
-            if (Ets4Setup.Model.Command.Display == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Display.Passive)
+            if (command.Display == Microsoft.Tools.WindowsInstallerXml.Bootstrapper.Display.Passive)
             {
                 // Hidden only after Show, so the window has still been shown and the Loaded
                 // handler still closes the splash screen.
